@@ -16,6 +16,7 @@ namespace Tests
         [InlineData(Declaration + "<Project>\n  <!-- <Co")]
         [InlineData(Declaration + "<Project>\n  <![CDATA[ <Co")]
         [InlineData(InTarget + "<Copy SourceFiles=\"a\">")]
+        [InlineData(InTarget + "<Copy SourceFiles=\"a")]
         public void NoCompletion(string text)
         {
             Assert.False(DisplayManager.IsDisplay(text, text.Length));

@@ -75,7 +75,7 @@ namespace Intellisense
 
                     // The caret is past the end of the last attribute, as after `A="x" `, so
                     // another attribute name can be typed.
-                    if (lastPropertyMatch_2.Index + lastPropertyMatch_2.Value.Length < currentPosition) return true;
+                    if (propertiesText.Index + lastPropertyMatch.Index + lastPropertyMatch_2.Index + lastPropertyMatch_2.Value.Length < currentPosition) return true;
                 }
             }
             // Fallback: show completion when the caret sits just after the last '<' in the text.
