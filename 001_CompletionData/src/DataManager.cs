@@ -24,9 +24,8 @@ namespace CompletionData {
         /// 静的コンストラクタ
         /// </summary>
         static DataManager() {
-            // The schema path comes from the registry once; if that lookup returns null, the first
-            // schema read throws ArgumentNullException and type initialization fails, so every
-            // later call into this class fails too.
+            // The schema path comes from the registry once; if that lookup returns null or the file
+            // cannot be read, there is no schema, and every later lookup gives no data.
             schemaFilePath = GetMSBuildDirectoryPath();
             XmlSchemaElement rootSchemaElem = GetRootXmlSchemaElement();
             // The "/" entry is filled eagerly with the root element itself, so the top level
@@ -149,6 +148,7 @@ namespace CompletionData {
             // Each lookup reads and compiles the schema from disk again, and the root is found on
             // yet another separate read.
             XmlSchema schema = GetXmlSchema(schemaFilePath);
+            if(schema == null) return null;
             XmlSchemaElement rootSchemaElem = GetRootXmlSchemaElement();
             return MSBuildXmlSchema.GetDescendantElement(schema, rootSchemaElem, keys);
         }
@@ -159,6 +159,7 @@ namespace CompletionData {
         /// <returns></returns>
         private static XmlSchemaElement GetRootXmlSchemaElement() {
             XmlSchema schema = GetXmlSchema(schemaFilePath);
+            if(schema == null) return null;
             var enu = schema.Elements.Values.GetEnumerator();
             XmlSchemaElement rootSchemaElem = null;
             // The first global element in the compiled table counts as the root; no name is
@@ -191,19 +192,24 @@ namespace CompletionData {
         /// <param name="schemaFilePath"></param>
         /// <returns></returns>
         private static XmlSchema GetXmlSchema(string schemaFilePath) {
-            if(string.IsNullOrWhiteSpace(schemaFilePath)) throw new ArgumentNullException();
+            // No path, or a file that cannot be read, gives no schema.
+            if(string.IsNullOrWhiteSpace(schemaFilePath)) return null;
             XmlSchema schema = null;
-            using(XmlTextReader reader = new XmlTextReader(schemaFilePath)) {
-                // Turning off the resolver stops the reader from fetching external resources while
-                // the file is parsed.
-                reader.XmlResolver = null;
-                XmlSchema readSchema = XmlSchema.Read(reader, null);
-                XmlSchemaSet schemaSet = new XmlSchemaSet();
-                schemaSet.Add(readSchema);
-                // Compile fills in the post-compilation properties (ElementSchemaType,
-                // AttributeUses, ContentTypeParticle) that every later lookup relies on.
-                schemaSet.Compile();
-                schema = readSchema;
+            try {
+                using(XmlTextReader reader = new XmlTextReader(schemaFilePath)) {
+                    // Turning off the resolver stops the reader from fetching external resources while
+                    // the file is parsed.
+                    reader.XmlResolver = null;
+                    XmlSchema readSchema = XmlSchema.Read(reader, null);
+                    XmlSchemaSet schemaSet = new XmlSchemaSet();
+                    schemaSet.Add(readSchema);
+                    // Compile fills in the post-compilation properties (ElementSchemaType,
+                    // AttributeUses, ContentTypeParticle) that every later lookup relies on.
+                    schemaSet.Compile();
+                    schema = readSchema;
+                }
+            } catch(Exception e) when(e is IOException || e is UnauthorizedAccessException || e is XmlException || e is XmlSchemaException) {
+                return null;
             }
             return schema;
         }
@@ -216,6 +222,7 @@ namespace CompletionData {
             RegistryKey root = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\MSBuild\ToolsVersions\4.0");
             if(root == null) return null;
             object val = root.GetValue("MSBuildToolsPath");
+            root.Close();
             if(val == null) return null;
             string path = val.ToString();
             // For a tools path such as C:\Tools\ the result is

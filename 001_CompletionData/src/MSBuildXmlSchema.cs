@@ -137,10 +137,12 @@ namespace CompletionData {
                     GetXmlSchemaElement(schema, item as XmlSchemaSequence, foundElements);
                 } else if(item is XmlSchemaElement) {
                     XmlSchemaElement xse = item as XmlSchemaElement;
-                    // A reference to an abstract head such as a task group is replaced by every
-                    // element that names it as its substitution group, not by the head itself.
+                    // A reference gives every element that names it as its substitution group, and
+                    // the referenced element itself unless it is an abstract head such as a task group.
                     if(xse.RefName != null && !string.IsNullOrWhiteSpace(xse.RefName.Name)) {
                         List<XmlSchemaElement> foundSubGroups = FindElementBySubstitutionGroup(schema, xse);
+                        XmlSchemaElement refElem = schema.Elements[xse.RefName] as XmlSchemaElement;
+                        if(refElem != null && !refElem.IsAbstract) foundSubGroups.Insert(0, refElem);
                         List<XmlSchemaElement> addSubGroups = foundSubGroups.FindAll(elem => {
                             // An element already collected under the same exact name is skipped,
                             // so a name that occurs in several branches appears only once.
