@@ -135,7 +135,7 @@ namespace MSBuildEditor
 				return false;
 			}
 
-			var tokenSpan = new SnapshotSpan(new SnapshotPoint(m_textView.TextSnapshot, 0), caret.Value);
+			var tokenSpan = new SnapshotSpan(new SnapshotPoint(caret.Value.Snapshot, 0), caret.Value);
 			var tokenSpanStr = tokenSpan.GetText();
 
 			// The text from the start of the document to the caret decides whether a list may be
