@@ -49,7 +49,7 @@ namespace Tests
             Assert.Null(DataManager.GetTasks("/Project/NoSuchElement"));
             Assert.Throws<ArgumentNullException>(() => DataManager.GetTasks(" "));
         }
-    
+
         [Fact]
         public void ReferencedElementStandsUnlessAbstract()
         {
