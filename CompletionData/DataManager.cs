@@ -26,7 +26,7 @@ namespace CompletionData {
         static DataManager() {
             // The schema path comes from the registry once; if that lookup returns null or the file
             // cannot be read, there is no schema, and every later lookup gives no data.
-            schemaFilePath = GetMSBuildDirectoryPath();
+            schemaFilePath = GetMSBuildSchemaFilePath();
             XmlSchemaElement rootSchemaElem = GetRootXmlSchemaElement();
             // The "/" entry is filled eagerly with the root element itself, so the top level
             // offers the root as its only task.
@@ -218,7 +218,7 @@ namespace CompletionData {
         /// MSBuild のスキーマファイルパスを取得する
         /// </summary>
         /// <returns></returns>
-        private static string GetMSBuildDirectoryPath() {
+        private static string GetMSBuildSchemaFilePath() {
             RegistryKey root = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\MSBuild\ToolsVersions\4.0");
             if(root == null) return null;
             object val = root.GetValue("MSBuildToolsPath");
@@ -226,8 +226,8 @@ namespace CompletionData {
             if(val == null) return null;
             string path = val.ToString();
             // For a tools path such as C:\Tools\ the result is
-            // C:\Tools\MSBuild\Microsoft.Build.Commontypes.xsd.
-            string schemaFilePath = Path.Combine(path, "MSBuild", "Microsoft.Build.Commontypes.xsd");
+            // C:\Tools\MSBuild\Microsoft.Build.CommonTypes.xsd.
+            string schemaFilePath = Path.Combine(path, "MSBuild", "Microsoft.Build.CommonTypes.xsd");
 
             return schemaFilePath;
         }
