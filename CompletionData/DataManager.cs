@@ -177,8 +177,8 @@ namespace CompletionData {
             if(elem == null) throw new ArgumentNullException();
             // Elements of a simple type have no attributes, and callers treat null as having no
             // properties.
-            if((elem.ElementSchemaType as XmlSchemaComplexType) == null) return null;
-            XmlSchemaComplexType complexTypeInfo = (XmlSchemaComplexType)elem.ElementSchemaType;
+            XmlSchemaComplexType complexTypeInfo = elem.ElementSchemaType as XmlSchemaComplexType;
+            if(complexTypeInfo == null) return null;
             List<XmlSchemaAttribute> attrs = new List<XmlSchemaAttribute>();
             // AttributeUses is filled only once the schema is compiled, which is why GetXmlSchema
             // compiles the set before returning.
@@ -194,7 +194,6 @@ namespace CompletionData {
         private static XmlSchema GetXmlSchema(string schemaFilePath) {
             // No path, or a file that cannot be read, gives no schema.
             if(string.IsNullOrWhiteSpace(schemaFilePath)) return null;
-            XmlSchema schema = null;
             try {
                 using(XmlTextReader reader = new XmlTextReader(schemaFilePath)) {
                     // Turning off the resolver stops the reader from fetching external resources while
@@ -206,12 +205,11 @@ namespace CompletionData {
                     // Compile fills in the post-compilation properties (ElementSchemaType,
                     // AttributeUses, ContentTypeParticle) that every later lookup relies on.
                     schemaSet.Compile();
-                    schema = readSchema;
+                    return readSchema;
                 }
             } catch(Exception e) when(e is IOException || e is UnauthorizedAccessException || e is XmlException || e is XmlSchemaException) {
                 return null;
             }
-            return schema;
         }
 
         /// <summary>
@@ -227,9 +225,7 @@ namespace CompletionData {
             string path = val.ToString();
             // For a tools path such as C:\Tools\ the result is
             // C:\Tools\MSBuild\Microsoft.Build.CommonTypes.xsd.
-            string schemaFilePath = Path.Combine(path, "MSBuild", "Microsoft.Build.CommonTypes.xsd");
-
-            return schemaFilePath;
+            return Path.Combine(path, "MSBuild", "Microsoft.Build.CommonTypes.xsd");
         }
 
     }

@@ -94,8 +94,8 @@ namespace CompletionData {
             if(string.Equals(elem.Name, targetName, StringComparison.CurrentCultureIgnoreCase)) {
                 return elem;
             }
-            if(elem.ElementSchemaType as XmlSchemaComplexType == null) return result;
             XmlSchemaComplexType complexType = elem.ElementSchemaType as XmlSchemaComplexType;
+            if(complexType == null) return result;
             if(complexType.ContentTypeParticle == null) return result;
             if(complexType.ContentTypeParticle is XmlSchemaElement) {
                 XmlSchemaElement childElem = complexType.ContentTypeParticle as XmlSchemaElement;
