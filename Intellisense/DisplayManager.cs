@@ -64,18 +64,18 @@ namespace Intellisense
                 {
                     var lastPropertyMatch = propertyMatches[propertyMatches.Count - 1];
 
-                    var regex2 = new Regex(Constants.PropertyPattern, RegexOptions.Singleline);
-                    var propertyMatches2 = regex2.Matches(lastPropertyMatch.Value);
+                    var propertyRegex = new Regex(Constants.PropertyPattern, RegexOptions.Singleline);
+                    var innerPropertyMatches = propertyRegex.Matches(lastPropertyMatch.Value);
                     // Re-matches the last attribute alone; the attribute pattern can match empty
                     // text, so at least one match exists.
-                    var lastPropertyMatch_2 = propertyMatches2[propertyMatches2.Count - 1];
+                    var lastInnerPropertyMatch = innerPropertyMatches[innerPropertyMatches.Count - 1];
 
                     // A name with no "=" yet is still being typed, so names should be offered.
-                    if (!lastPropertyMatch_2.Value.Contains('=')) return true;
+                    if (!lastInnerPropertyMatch.Value.Contains('=')) return true;
 
                     // The caret is past the end of the last attribute, as after `A="x" `, so
                     // another attribute name can be typed.
-                    if (propertiesText.Index + lastPropertyMatch.Index + lastPropertyMatch_2.Index + lastPropertyMatch_2.Value.Length < currentPosition) return true;
+                    if (propertiesText.Index + lastPropertyMatch.Index + lastInnerPropertyMatch.Index + lastInnerPropertyMatch.Value.Length < currentPosition) return true;
                 }
             }
             // Fallback: show completion when the caret sits just after the last '<' in the text.
