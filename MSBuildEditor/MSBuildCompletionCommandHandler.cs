@@ -85,7 +85,7 @@ namespace MSBuildEditor
 			// typed character when the list is built.
 			int returnCode = this.m_nextCommandHandler.Exec(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut);
 
-			bool needsFilter = false;
+			bool handled = false;
 			// Check if this is a valid keyboard character
 			if (typedChar != char.MinValue && char.IsLetterOrDigit(typedChar))
 			{
@@ -101,7 +101,7 @@ namespace MSBuildEditor
 				}
 				// Typed letters and digits, like Backspace and Delete, report S_OK regardless of
 				// what the next handler returned.
-				needsFilter = true;
+				handled = true;
 			}
 			// check if this is also valid without letter or digit
 			else if (typedChar != char.MinValue && char.IsWhiteSpace(typedChar))
@@ -115,10 +115,10 @@ namespace MSBuildEditor
 			{
 				if (this.m_session != null && !this.m_session.IsDismissed)
 					this.m_session.Filter();
-				needsFilter = true;
+				handled = true;
 			}
 
-			if (needsFilter)
+			if (handled)
 				return VSConstants.S_OK;
 
 			return returnCode;
@@ -135,12 +135,12 @@ namespace MSBuildEditor
 				return false;
 			}
 
-			var tokenSpan = new SnapshotSpan(new SnapshotPoint(caret.Value.Snapshot, 0), caret.Value);
-			var tokenSpanStr = tokenSpan.GetText();
+			var fromStartSpan = new SnapshotSpan(new SnapshotPoint(caret.Value.Snapshot, 0), caret.Value);
+			var textBeforeCaret = fromStartSpan.GetText();
 
 			// The text from the start of the document to the caret decides whether a list may be
 			// shown here.
-			if (!Intellisense.DisplayManager.IsDisplay(tokenSpanStr, caret.Value.Position))
+			if (!Intellisense.DisplayManager.IsDisplay(textBeforeCaret, caret.Value.Position))
 				return false;
 
 			// The tracking point keeps positive affinity so it moves forward with text inserted at

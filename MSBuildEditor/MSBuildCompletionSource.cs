@@ -47,13 +47,13 @@ namespace MSBuildEditor
 			var triggerPoint = session.TextView.Caret.Position.BufferPosition;
 			var fromStart = new SnapshotPoint(session.TextView.TextSnapshot, 0);
 			var fromStartSpan = new SnapshotSpan(fromStart, triggerPoint);
-			var currentLine = fromStartSpan.GetText();
+			var textBeforeCaret = fromStartSpan.GetText();
 
-			if (!Intellisense.DisplayManager.IsDisplay(currentLine, triggerPoint.Position))
+			if (!Intellisense.DisplayManager.IsDisplay(textBeforeCaret, triggerPoint.Position))
 				return;
 
 			// A null result means the caret is not on a task, so no completion set is added.
-			Intellisense.SelectedTaskInfo selectedInfo = Intellisense.SelectedDataGetter.GetSelectedTaskInfo(currentLine, triggerPoint.Position);
+			Intellisense.SelectedTaskInfo selectedInfo = Intellisense.SelectedDataGetter.GetSelectedTaskInfo(textBeforeCaret, triggerPoint.Position);
 			if (selectedInfo is null)
 				return;
 
